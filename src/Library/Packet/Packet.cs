@@ -1386,7 +1386,7 @@ namespace Library
 			}
 
 			public int Count {
-				get { return data.Count - floor; }
+				get { return data.Count; }
 			}
 
 			public object Get(int i)
