@@ -48,9 +48,6 @@ namespace Library
 		/// <param name="user">User data, handed on to the delegate</param>
 		public void Parse(EventMyXMLItem e, object user)
 		{
-			if (reader == null)
-				throw new Exception("Library.MyXML - No text to parse");
-
 			int depth = 0;
 
 			while (reader.Read()) {
