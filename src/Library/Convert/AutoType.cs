@@ -10,7 +10,6 @@ namespace Library
 	{
 		private const NumberStyles integer = NumberStyles.AllowLeadingSign;
 		private const NumberStyles numeral = NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent;
-		private const string time = "yyyy-MM-dd HH:mm:ss";
 
 		/// <summary>
 		/// Name the type that a text reads as: "Boolean", "Int32", "Int64", "Double", "DateTime" or "String"
@@ -32,7 +31,7 @@ namespace Library
 				return "Int64";
 			if (Double.TryParse(t, numeral, CultureInfo.InvariantCulture, out d) && !Double.IsNaN(d) && !Double.IsInfinity(d))
 				return "Double";
-			if (DateTime.TryParseExact(t, time, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
+			if (DateTime.TryParseExact(t, MyConvert.time, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
 				return "DateTime";
 
 			return "String";
@@ -55,7 +54,7 @@ namespace Library
 				case "Double":
 					return Double.Parse(t, numeral, CultureInfo.InvariantCulture);
 				case "DateTime":
-					return DateTime.ParseExact(t, time, CultureInfo.InvariantCulture, DateTimeStyles.None);
+					return DateTime.ParseExact(t, MyConvert.time, CultureInfo.InvariantCulture, DateTimeStyles.None);
 			}
 
 			return t;

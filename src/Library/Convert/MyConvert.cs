@@ -9,6 +9,11 @@ namespace Library
 	public static class MyConvert
 	{
 		/// <summary>
+		/// Format of a DateTime written as text, which AutoType reads back
+		/// </summary>
+		internal const string time = "yyyy-MM-dd HH:mm:ss";
+
+		/// <summary>
 		/// Convert data to a <b>string</b>. A null becomes an empty string; numbers use the invariant culture.
 		/// </summary>
 		/// <param name="d">Data</param>
@@ -20,7 +25,7 @@ namespace Library
 			if (d is bool)
 				return ((bool) d) ? "true" : "false";
 			if (d is DateTime)
-				return ((DateTime) d).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+				return ((DateTime) d).ToString(time, CultureInfo.InvariantCulture);
 			if (IsNumber(d))
 				return ((IFormattable) d).ToString(null, CultureInfo.InvariantCulture);
 

@@ -94,11 +94,10 @@ namespace Library
 				}
 				pos++;
 				r = new TextParseWord(text.Substring(start, Math.Min(pos, text.Length) - start), s);
-			} else if (IsSign(c)) {
-				r = new TextParseWord(c.ToString(), AutoType.Data(c.ToString()));
 			} else {
-				while (pos < text.Length && !Char.IsWhiteSpace(text[pos]) && !IsSign(text[pos]) && text[pos] != '\"')
-					pos++;
+				if (!IsSign(c))
+					while (pos < text.Length && !Char.IsWhiteSpace(text[pos]) && !IsSign(text[pos]) && text[pos] != '\"')
+						pos++;
 				string s = text.Substring(start, pos - start);
 				r = new TextParseWord(s, AutoType.Data(s));
 			}
