@@ -141,6 +141,17 @@ namespace Library.Tests
 			q.ImportJSON("[1, 2]", "arr");
 			Assert.Equal(p.ExportJSON(false), q.GetPacket("obj").ExportJSON(false));
 			Assert.Equal(2, q.GetData("arr", 1));
+
+			Packet e = new Packet();
+			e["s"] = "say \"hi\"\r\n\tto\\all";
+			e["d"] = new DateTime(2026, 12, 10, 9, 30, 0);
+			e["f"] = new byte[] { 1, 2, 3 };
+			Assert.Equal("{\"s\":\"say \\\"hi\\\"\\r\\n\\tto\\\\all\",\"d\":\"2026-12-10 09:30:00\",\"f\":\"AQID\"}", e.ExportJSON(false));
+			q.ImportJSON(e.ExportJSON(), "esc");
+			Assert.Equal(e["s"], q.GetPacket("esc")["s"]);
+			Assert.Equal(e["d"], q.GetPacket("esc")["d"]);
+			q.ImportJSON("[\"a\\u0041\\/\"]", "u");
+			Assert.Equal("aA/", q["u", 0]);
 		}
 
 		[Fact]

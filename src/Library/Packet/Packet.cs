@@ -1155,13 +1155,54 @@ namespace Library
 					case "System.Decimal":
 						ds = MyConvert.ToString(d);
 						break;
+					case "System.DateTime":
+						ds = "\"" + MyConvert.ToString(d) + "\"";
+						break;
+					case "System.Byte[]":
+						ds = "\"" + Convert.ToBase64String((byte[]) d) + "\"";
+						break;
 					default:
-						ds = "\"" + d.ToString() + "\"";
+						ds = "\"" + bank.TextEscape(d.ToString()) + "\"";
 						break;
 				}
 			}
 
 			return ds;
+		}
+
+		/// <summary>
+		/// Read the character after a backslash in a JSON string, and the four hexadecimal digits after "u"
+		/// </summary>
+		private char JSONUnescape(string t, ref int i)
+		{
+			char c = t[i++];
+
+			switch (c) {
+				case 'b':
+					c = '\b';
+					break;
+				case 'f':
+					c = '\f';
+					break;
+				case 'n':
+					c = '\n';
+					break;
+				case 'r':
+					c = '\r';
+					break;
+				case 't':
+					c = '\t';
+					break;
+				case 'u':
+					int u;
+					if (i + 4 <= t.Length && Int32.TryParse(t.Substring(i, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out u)) {
+						c = (char) u;
+						i += 4;
+					}
+					break;
+			}
+
+			return c;
 		}
 
 		private Packet JSONToPacket(string t, ref int i)
@@ -1190,7 +1231,7 @@ namespace Library
 						if (i == t.Length)
 							break;
 
-						c = t[i++];
+						c = JSONUnescape(t, ref i);
 					}
 
 					switch (fl) {
@@ -1295,7 +1336,7 @@ namespace Library
 						if (i == t.Length)
 							break;
 
-						c = t[i++];
+						c = JSONUnescape(t, ref i);
 					}
 
 					ss += c;
@@ -2242,7 +2283,7 @@ namespace Library
 			/// </summary>
 			/// <param name="t">Text of a string data item</param>
 			/// <returns>Text of a string data item</returns>
-			private string TextEscape(string t)
+			public string TextEscape(string t)
 			{
 				string r = String.Empty;
 
