@@ -44,7 +44,6 @@ namespace Library
 		public static string NameNormal(string n)
 		{
 			string r = String.Empty;
-			int limit = n.Length;
 
 			for (int i = 0; i < n.Length; i++) {
 				char c = n[i];
@@ -627,7 +626,7 @@ namespace Library
 									// Check for digits only is passed --> numerical index
 
 									if (wedge.Split('=').Length == 1)
-										index = (int) MyConvert.ToInt32(wedge.Split('=') [0].Trim());
+										index = MyConvert.ToInt32(wedge.Split('=') [0].Trim());
 
 									// Otherwise "field = value[; value]*"
 
@@ -728,7 +727,7 @@ namespace Library
 									// Check for digits only is passed --> numerical index
 
 									if (wedge.Split('=').Length == 1)
-										index = (int) MyConvert.ToInt32(wedge.Split('=') [0].Trim());
+										index = MyConvert.ToInt32(wedge.Split('=') [0].Trim());
 
 									// Otherwise "field = value[; value]*"
 
