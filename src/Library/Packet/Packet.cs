@@ -1107,7 +1107,7 @@ namespace Library
 		private string[] ChainLinkParse(string chain)
 		{
 			ArrayList r = new ArrayList();
-			int pout = 0;
+			int depth = 0;
 			string sv = String.Empty;
 
 			// Divide into parts
@@ -1117,11 +1117,11 @@ namespace Library
 				bool cancel = false;
 
 				if (cs == '[')
-					pout++;
+					depth++;
 				if (cs == ']')
-					pout--;
+					depth--;
 
-				if (pout == 0 && cs == '.') {
+				if (depth == 0 && cs == '.') {
 					r.Add(sv);
 					sv = String.Empty;
 					cancel = true;
