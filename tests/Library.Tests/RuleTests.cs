@@ -5,7 +5,7 @@ using Xunit;
 namespace Library.Tests
 {
 	/// <summary>
-	/// Tests of the rules, branches and error paths that the jobs rest on, called through Packet
+	/// Tests of the rules, branches and error paths that the uses of Packet rest on, called through Packet
 	/// </summary>
 	public class RuleTests
 	{

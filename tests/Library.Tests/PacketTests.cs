@@ -6,9 +6,9 @@ using Xunit;
 namespace Library.Tests
 {
 	/// <summary>
-	/// One short test for each job of Library.Packet, called as a caller's code calls it
+	/// One short test for each use of Library.Packet, called as a caller's code calls it
 	/// </summary>
-	public class JobTests
+	public class PacketTests
 	{
 		[Fact]
 		public void Values()
